@@ -223,13 +223,20 @@ namespace CheckpointDesktop
     /// <summary>
     /// Holds the fields of a recovered editor draft. Only code in this assembly can set them.
     /// </summary>
+    [DataContract]
     public sealed class RecoveryDraft
     {
+        [DataMember(Name = "sessionId")]
         public string SessionId { get; internal set; }
+        [DataMember(Name = "generation")]
         public int Generation { get; internal set; }
+        [DataMember(Name = "project")]
         public string Project { get; internal set; }
+        [DataMember(Name = "baseRevision")]
         public string BaseRevision { get; internal set; }
+        [DataMember(Name = "markdown")]
         public string Markdown { get; internal set; }
+        [DataMember(Name = "savedAt")]
         public string SavedAt { get; internal set; }
         public string FilePath { get; internal set; }
     }
