@@ -79,7 +79,7 @@ namespace CheckpointDesktop
             string token = BitConverter.ToString(random).Replace("-", "").ToLowerInvariant();
             try
             {
-                string worker = Path.Combine(Path.GetDirectoryName(typeof(AiCapture).Assembly.Location), "CheckpointAiCapture.exe");
+                string worker = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CheckpointAiCapture.exe");
                 string arguments = window.ProcessId.ToString(CultureInfo.InvariantCulture) + " " + window.ProcessStart.ToString(CultureInfo.InvariantCulture) + " " + window.Handle.ToString(CultureInfo.InvariantCulture) + " " + token;
                 var start = new ProcessStartInfo(worker, arguments) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, StandardOutputEncoding = new UTF8Encoding(false) };
                 using (Process process = Process.Start(start))

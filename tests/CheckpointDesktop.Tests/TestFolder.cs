@@ -12,11 +12,11 @@ namespace CheckpointDesktop.Tests
         internal TestFolder() { Directory.CreateDirectory(Path); }
         public void Dispose() { try { Directory.Delete(Path, true); } catch (IOException) { } }
 
-        internal static T Find<T>(Control parent, string text) where T : Control
+        internal static T Find<T>(Control parent, string text = null) where T : Control
         {
             foreach (Control child in parent.Controls)
             {
-                if (child is T && child.Text == text) return (T)child;
+                if (child is T && (text == null || child.Text == text)) return (T)child;
                 var found = Find<T>(child, text);
                 if (found != null) return found;
             }
