@@ -191,8 +191,9 @@ namespace CheckpointDesktop {
             var basic=new CheckBox{Text="Basic",AutoSize=true,AccessibleName="Basic session guidance"};
             var copy=new Button{Text="Copy",AutoSize=true};
             var note=new Label{AutoSize=true,Margin=new Padding(3,7,3,3),Text="Review the handoff, then Copy and paste it into the AI chat's message box. Nothing is sent automatically."};
-            var bar=new FlowLayoutPanel{Dock=DockStyle.Bottom,AutoSize=true};bar.Controls.AddRange(new Control[]{copy,basic,note});
-            review.Controls.Add(text);review.Controls.Add(bar);
+            var close=new Button{Text="Close",AutoSize=true,DialogResult=DialogResult.Cancel};
+            var bar=new FlowLayoutPanel{Dock=DockStyle.Bottom,AutoSize=true};bar.Controls.AddRange(new Control[]{copy,basic,close,note});
+            review.Controls.Add(text);review.Controls.Add(bar);review.CancelButton=close;review.ActiveControl=copy;
             string handoff=null;
             EventHandler fill=delegate {
                 try {handoff=Handoff(basic.Checked);text.Text=DisplayText(handoff);}
