@@ -53,7 +53,7 @@ namespace CheckpointDesktop
             {
                 try
                 {
-                    AutomationElementInformation info = element.Current;
+                    var info = element.Current;
                     if (string.IsNullOrWhiteSpace(info.Name)) continue;
                     using (Process process = Process.GetProcessById(info.ProcessId))
                     {
