@@ -43,6 +43,7 @@ namespace CheckpointDesktop {
         internal readonly Button save=new Button{Text="2. Save project",AutoSize=true};
         internal readonly Button copyForAi=new Button{Text="3. Copy for AI",AutoSize=true};
         private readonly Timer autoSave=new Timer{Interval=30000};
+        private const string DraftFiles=".recovery-*.json";
 
         internal CheckpointWindow(CheckpointStore store,BetaAccessStore beta) {
             this.store=store;this.beta=beta;
@@ -258,10 +259,9 @@ namespace CheckpointDesktop {
         private void OfferDraft() {
             offered=null;draftBar.Visible=false;
             try {
-                foreach(string file in Directory.GetFiles(store.RecoveryDirectory(project),".recovery-*.json")) {
+                foreach(string file in Directory.GetFiles(store.RecoveryDirectory(project),DraftFiles)) {
                     RecoveryDraft draft;
                     using(var input=File.OpenRead(file)) draft=(RecoveryDraft)new DataContractJsonSerializer(typeof(RecoveryDraft)).ReadObject(input);
-                    draft.FilePath=file;
                     if(offered==null||string.CompareOrdinal(draft.SavedAt,offered.SavedAt)>0||(draft.SavedAt==offered.SavedAt&&draft.Generation>offered.Generation)) offered=draft;
                 }
                 if(offered==null||DisplayText(offered.Markdown)==DisplayText(loaded.Markdown)) {offered=null;return;}
@@ -281,7 +281,7 @@ namespace CheckpointDesktop {
 
         private void DeleteDrafts() {
             offered=null;draftBar.Visible=false;
-            try {foreach(string file in Directory.GetFiles(store.RecoveryDirectory(project),".recovery-*.json")) File.Delete(file);}
+            try {foreach(string file in Directory.GetFiles(store.RecoveryDirectory(project),DraftFiles)) File.Delete(file);}
             catch(Exception ex) {ShowStatus("Recovery drafts could not be removed. "+ex.Message);}
         }
     }

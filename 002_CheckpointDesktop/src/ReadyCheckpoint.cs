@@ -33,12 +33,13 @@ namespace CheckpointDesktop
                 // An older block may follow, so a closing marker only counts before the next
                 // opening marker.
                 int end = i + 1 < opens.Count ? opens[i + 1] : text.Length;
-                int close = closes.Find(index => index > position - newline.Length && index < end && string.CompareOrdinal(text, index - newline.Length, newline, 0, newline.Length) == 0);
-                if (close == 0) { problem = "The ready checkpoint for this project is not complete yet: its closing marker is missing. Wait until the AI has finished, then read again."; continue; }
+                int found = closes.FindIndex(index => index > position - newline.Length && index < end && string.CompareOrdinal(text, index - newline.Length, newline, 0, newline.Length) == 0);
+                if (found < 0) { problem = "The ready checkpoint for this project is not complete yet: its closing marker is missing. Wait until the AI has finished, then read again."; continue; }
+                int close = closes[found];
                 string body = close - newline.Length > position ? text.Substring(position, close - newline.Length - position) : "";
                 if (string.IsNullOrWhiteSpace(body)) problem = "The ready checkpoint for this project is empty.";
                 else if (body.Contains(Open) || body.Contains(Close)) problem = "The ready checkpoint's notes contain reserved marker text. Ask the AI for a checkpoint without it.";
-                else { problem = null; markdown = body; }
+                else markdown = body;
             }
             if (matches > 1) throw new InvalidDataException("The window holds more than one ready checkpoint for this project and revision. Ask the AI for one new ready checkpoint.");
             if (matches == 0)
