@@ -154,7 +154,7 @@ namespace CheckpointDesktop
                     return result;
                 }
                 result.Text = ((TextPattern)pattern).DocumentRange.GetText(MaxTextChars);
-                result.Success = !string.IsNullOrEmpty(result.Text);
+                result.Success = !string.IsNullOrWhiteSpace(result.Text);
                 if (!result.Success) result.Notice = "This window returned no text.";
             }
             catch (Exception)

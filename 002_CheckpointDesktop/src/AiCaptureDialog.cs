@@ -56,7 +56,7 @@ namespace CheckpointDesktop {
             // Only the preview row (row 3) stretches; every other row sizes to its content.
             for (int row=0; row<6; row++) root.RowStyles.Add(new RowStyle(row==3?SizeType.Percent:SizeType.AutoSize,row==3?100:0));
             Controls.Add(root);
-            root.Controls.Add(new Label{AutoSize=true,Dock=DockStyle.Fill,Text="Save to project: “"+project+"”\nAsk the AI for a ready checkpoint using Copy for AI. Choose its window, then Read & save checkpoint. Only the complete matching checkpoint is saved. Use copied text remains a manual excerpt preview."},0,0);
+            root.Controls.Add(new Label{AutoSize=true,Dock=DockStyle.Fill,Text="Save to project: “"+project+"”\nAsk the AI for a ready checkpoint using Copy for AI. Choose its window, then Read && save checkpoint. Only the complete matching checkpoint is saved. Use copied text remains a manual excerpt preview."},0,0);
             var selection=new TableLayoutPanel{Dock=DockStyle.Fill,AutoSize=true,ColumnCount=2,RowCount=2,Margin=new Padding(0,8,0,0)};
             selection.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100));selection.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));selection.RowStyles.Add(new RowStyle(SizeType.AutoSize));selection.RowStyles.Add(new RowStyle(SizeType.AutoSize));
             // Changing the selected window discards any preview taken from the previous source,

@@ -83,6 +83,8 @@ namespace CheckpointDesktop.Tests
                     Assert.Contains("another program", AiCapture.Worker(listed.ProcessId + 1, listed.ProcessStart, 7, "t").Notice);
                     Assert.Contains("restarted", AiCapture.Worker(listed.ProcessId, listed.ProcessStart - 5, 7, "t").Notice);
                     Assert.False(AiCapture.Worker(listed.ProcessId, listed.ProcessStart, 8, "t").Success);
+                    File.WriteAllText(Path.Combine(folder.Path, "9.txt"), browser.Id + "\nEmpty chat\n \n\n");
+                    Assert.Contains("no text", AiCapture.Worker(listed.ProcessId, listed.ProcessStart, 9, "t").Notice);
                     browser.Kill();
                     browser.WaitForExit();
                     AiCaptureResult ended = AiCapture.Worker(listed.ProcessId, listed.ProcessStart, 7, "t");
