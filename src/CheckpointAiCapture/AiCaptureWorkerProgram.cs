@@ -21,8 +21,8 @@ namespace CheckpointDesktop
                 if (!(ch >= '0' && ch <= '9') && !(ch >= 'a' && ch <= 'f')) return 2;
             }
             // UTF8Encoding(false) writes no byte-order mark at the start of standard output.
-            System.Console.OutputEncoding = new System.Text.UTF8Encoding(false);
-            System.Console.Write(AiCapture.Serialize(AiCapture.Worker(pid, start, hwnd, args[3])));
+            Console.OutputEncoding = new UTF8Encoding(false);
+            Console.Write(AiCapture.Serialize(AiCapture.Worker(pid, start, hwnd, args[3])));
             return 0;
         }
     }

@@ -1,6 +1,5 @@
 using System;
 using System.Drawing;
-using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 
@@ -51,7 +50,7 @@ namespace CheckpointDesktop {
             this.expectedBaseRevision=expectedBaseRevision;
             this.checkContext=checkContext;
             this.saveReady=saveReady;
-            Text="1. Get text from AI — "+project;Font=new Font("Segoe UI",9F);AutoScaleMode=System.Windows.Forms.AutoScaleMode.Font;StartPosition=FormStartPosition.CenterParent;MinimizeBox=false;ShowInTaskbar=false;MinimumSize=new Size(700,480);ClientSize=new Size(820,600);CheckpointWindow.SetApplicationIcon(this);
+            Text="1. Get text from AI — "+project;Font=new Font("Segoe UI",9F);AutoScaleMode=AutoScaleMode.Font;StartPosition=FormStartPosition.CenterParent;MinimizeBox=false;ShowInTaskbar=false;MinimumSize=new Size(700,480);ClientSize=new Size(820,600);CheckpointWindow.SetApplicationIcon(this);
             var root=new TableLayoutPanel{Dock=DockStyle.Fill,ColumnCount=1,RowCount=6,Padding=new Padding(14)};root.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100));
             // Only the preview row (row 3) stretches; every other row sizes to its content.
             for (int row=0; row<6; row++) root.RowStyles.Add(new RowStyle(row==3?SizeType.Percent:SizeType.AutoSize,row==3?100:0));
@@ -90,8 +89,8 @@ namespace CheckpointDesktop {
         }
         internal void SetStepColors(bool useColors) {
             useStepColors=useColors;
-            CheckpointWindow.StyleStepButton(read,Color.FromArgb(26,83,166),useColors);
-            CheckpointWindow.StyleStepButton(accept,Color.FromArgb(103,57,151),useColors);
+            CheckpointWindow.StyleStepButton(read,CheckpointWindow.Blue,useColors);
+            CheckpointWindow.StyleStepButton(accept,CheckpointWindow.Purple,useColors);
             read.MinimumSize=new Size(0,44);accept.MinimumSize=new Size(0,44);
         }
         /// <summary>

@@ -15,7 +15,7 @@ namespace CheckpointDesktop {
     /// beta access with its 30-second recovery drafts, and desktop shortcut repair.
     /// </summary>
     internal sealed class CheckpointWindow : Form {
-        private static readonly Color Blue=Color.FromArgb(26,83,166), Purple=Color.FromArgb(103,57,151), Green=Color.FromArgb(27,120,62);
+        internal static readonly Color Blue=Color.FromArgb(26,83,166), Purple=Color.FromArgb(103,57,151), Green=Color.FromArgb(27,120,62);
         private readonly CheckpointStore store;
         private readonly BetaAccessStore beta;
         private readonly string sessionId=Guid.NewGuid().ToString("N");
