@@ -120,9 +120,9 @@ namespace CheckpointDesktop {
             if(busy||savedReady!=null||target==null||saveReady==null||checkContext==null) return;
             // checkContext returns null when saving is allowed and otherwise the message to show;
             // it runs before busy is set, so a refusal leaves every control as it was.
-            string busyError=checkContext();
-            if(busyError!=null) {
-                notice.Text=busyError;
+            string refusal=checkContext();
+            if(refusal!=null) {
+                notice.Text=refusal;
                 return;
             }
             // The preview and hasSource are cleared before the await so that text from an earlier
