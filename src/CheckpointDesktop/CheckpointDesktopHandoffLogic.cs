@@ -214,9 +214,7 @@ namespace CheckpointDesktop
 
         public static string Discover(CheckpointStore store)
         {
-            // The max_output_bytes value is written as a literal here and must be kept equal to
-            // MaxBytes by hand.
-            return "{\"schema_version\":\"checkpoint-desktop-discovery/1\",\"checkpoint_schema\":\"nexus/1\",\"capabilities\":[\"json\",\"markdown\",\"basic\",\"receipt-comparison\"],\"selection\":\"explicit-project-required\",\"network\":false,\"automatic_execution\":false,\"max_output_bytes\":65536,\"projects\":[" + string.Join(",", Array.ConvertAll(store.ListProjects(), Quote)) + "]}\n";
+            return "{\"schema_version\":\"checkpoint-desktop-discovery/1\",\"checkpoint_schema\":\"nexus/1\",\"capabilities\":[\"json\",\"markdown\",\"basic\",\"receipt-comparison\"],\"selection\":\"explicit-project-required\",\"network\":false,\"automatic_execution\":false,\"max_output_bytes\":" + MaxBytes + ",\"projects\":[" + string.Join(",", Array.ConvertAll(store.ListProjects(), Quote)) + "]}\n";
         }
     }
 
