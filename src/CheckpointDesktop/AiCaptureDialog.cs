@@ -127,7 +127,7 @@ namespace CheckpointDesktop {
             }
             // The preview and hasSource are cleared before the await so that text from an earlier
             // source can never be accepted while the read is in progress.
-            busy=true;hasSource=false;preview.Clear();notice.Text="Reading text from the selected window…";UpdateControls();bool savedState=false;
+            busy=true;hasSource=false;preview.Clear();notice.Text="Reading text from the selected window…";UpdateControls();bool saveStarted=false;
             try{
                 var result=await capture(target);
                 // The capture can finish after the dialog was cancelled and closed, so nothing on
@@ -141,7 +141,7 @@ namespace CheckpointDesktop {
                 // Set before saveReady runs, so a later exception is reported as an unconfirmed
                 // save rather than as "not saved"; the save may already have written to disk even
                 // if it then throws.
-                savedState=true;
+                saveStarted=true;
                 Snapshot savedSnapshot=saveReady(ready);
                 // The save counts only when the returned snapshot has a revision and its Markdown
                 // equals the parsed checkpoint exactly; otherwise the dialog treats the outcome as
@@ -161,7 +161,7 @@ namespace CheckpointDesktop {
                     cancel.Text="Close";
                     notice.Text="Saved on this PC. The preview could not refresh; close this window and use Reload. Local revision: "+savedReady.Revision+". This receipt has not been sent to the AI.";
                 } else {
-                    notice.Text=(savedState?"Save was not confirmed. Check the saved project with Reload before retrying. ":"Checkpoint was not saved. ")+ex.Message+" Use Copy for AI to request a complete checkpoint, or use copied text for a reviewed excerpt.";
+                    notice.Text=(saveStarted?"Save was not confirmed. Check the saved project with Reload before retrying. ":"Checkpoint was not saved. ")+ex.Message+" Use Copy for AI to request a complete checkpoint, or use copied text for a reviewed excerpt.";
                 }
             }
             finally{
